@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
 using MQTTnet;
+using MQTTnet.Exceptions;
 using WISEPaaS.SCADA.DotNet.SDK.Model;
 
 namespace WISEPaaS.SCADA.DotNet.SDK
@@ -124,8 +125,16 @@ namespace WISEPaaS.SCADA.DotNet.SDK
         {
             if (_client == null || !_client.IsConnected)
                 return false;
-            await _client.PublishStringAsync(Topic(kind), JsonSerializer.Serialize(body));
-            return true;
+            try
+            {
+                await _client.PublishStringAsync(Topic(kind), JsonSerializer.Serialize(body));
+                return true;
+            }
+            catch (MqttCommunicationException)
+            {
+                // The connection went while publishing.
+                return false;
+            }
         }
     }
 }

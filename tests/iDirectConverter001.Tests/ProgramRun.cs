@@ -45,11 +45,14 @@ namespace iDirectConverter001.Tests
             var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "iDirectConverter001.dll"))
             {
                 WorkingDirectory = dir,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
             };
             _process = Process.Start(start);
             _process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
+            _process.ErrorDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
         }
 
         public string Output { get { lock (_output) return _output.ToString(); } }
