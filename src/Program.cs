@@ -338,10 +338,9 @@ namespace iDirectConverter001
         }
 
         /// <summary>
-        /// These hold the last value generated for any device, not per device: with two devices the
-        /// comparison is against whichever device ran last.
+        /// prev_Status holds the last status sent for each device, keyed by device name.
         /// </summary>
-        private static string prev_Status = "";
+        private static Dictionary<string, string> prev_Status = new Dictionary<string, string>();
         private static string prev_isAlarm = "";
         private static string prev_AlmCode = "";
 
@@ -425,9 +424,9 @@ namespace iDirectConverter001
 
             // When the new status equals the stored one nothing is sent for this device in this
             // pass, so a device can stay silent for several 5-second turns.
-            if (status != prev_Status)
+            if (status != prev_Status.GetValueOrDefault(deviceName, ""))
             {
-                prev_Status = status;
+                prev_Status[deviceName] = status;
                 Dic_Tag.Add(deviceName+":Status", status);
 
                 // IsAlarm is "0" or "1", matching State0 and State1 of the discrete tag.

@@ -37,11 +37,11 @@ namespace iDirectConverter001.Tests
         private readonly Process _process;
         public MqttServer Broker { get; private set; }
 
-        public ProgramRun()
+        public ProgramRun(int devices = 2)
         {
             StartBroker();
             string dir = Directory.CreateTempSubdirectory().FullName;
-            File.WriteAllText(Path.Combine(dir, "config.XML"), Config);
+            File.WriteAllText(Path.Combine(dir, "config.XML"), Config.Replace("Count>2<", "Count>" + devices + "<"));
             var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "iDirectConverter001.dll"))
             {
                 WorkingDirectory = dir,
@@ -81,16 +81,19 @@ namespace iDirectConverter001.Tests
             return Output;
         }
 
+        /// <summary>The messages published so far on the topic scada/test-scada/<paramref name="kind"/>, in order.</summary>
+        public JsonElement[] Messages(string kind)
+        {
+            lock (_published)
+                return _published.Where(m => m.Topic == "scada/test-scada/" + kind)
+                    .Select(m => JsonDocument.Parse(m.Payload).RootElement).ToArray();
+        }
+
         /// <summary>Waits for a message published on the topic scada/test-scada/<paramref name="kind"/> that matches.</summary>
         public JsonElement WaitForMessage(string kind, Func<JsonElement, bool> match)
         {
             JsonElement found = default;
-            Until(() =>
-            {
-                lock (_published)
-                    return _published.Where(m => m.Topic == "scada/test-scada/" + kind)
-                        .Select(m => JsonDocument.Parse(m.Payload).RootElement).Any(m => match(found = m));
-            }, "a matching message on " + kind);
+            Until(() => Messages(kind).Any(m => match(found = m)), "a matching message on " + kind);
             return found;
         }
 

@@ -44,12 +44,20 @@ namespace iDirectConverter001.Tests
             }
         }
 
+        private static string DeviceId(JsonElement data) => data.GetProperty("DeviceList")[0].GetProperty("Id").GetString();
+
         [Fact]
         public void Sends_readings_of_a_device()
         {
-            using var run = new ProgramRun();
+            using var run = new ProgramRun(devices: 8);
             JsonElement data = run.WaitForMessage("data", m => m.GetProperty("DeviceList").GetArrayLength() > 0);
             run.WaitFor("MQTT Send Data Result : True");
+
+            // Each device's status is compared with its own last one, so every device's first turn sends.
+            run.WaitForMessage("data", m => DeviceId(m) == "MC-04");
+            run.WaitForMessage("data", m => DeviceId(m) == "MC-08");
+            string[] devices = Enumerable.Range(1, 8).Select(n => "MC-0" + n).ToArray();
+            Assert.Equal(devices, run.Messages("data").Select(DeviceId).Take(8));
 
             JsonElement device = data.GetProperty("DeviceList")[0];
             string id = device.GetProperty("Id").GetString();
