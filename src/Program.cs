@@ -338,7 +338,7 @@ namespace iDirectConverter001
         }
 
         /// <summary>
-        /// prev_Status holds the last status sent for each device, keyed by device name.
+        /// prev_Status holds the last status generated for each device, keyed by device name.
         /// </summary>
         private static Dictionary<string, string> prev_Status = new Dictionary<string, string>();
         private static string prev_isAlarm = "";
