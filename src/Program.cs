@@ -102,8 +102,6 @@ namespace iDirectConverter001
                 DataRecover = true
             };
 
-            var ea = new WISEPaaS.SCADA.DotNet.SDK.EdgeAgent(options);
-
             _edgeAgent = new WISEPaaS.SCADA.DotNet.SDK.EdgeAgent(options);
             
 
