@@ -302,11 +302,11 @@ namespace iDirectConverter001
             switch (e.Type)
             {
                 case WISEPaaS.SCADA.DotNet.SDK.MessageType.WriteValue:
-                    WriteValueCommandMessage data1 = (WriteValueCommandMessage)e.Message;
+                    WriteValueCommandMessage writeValueMessage = (WriteValueCommandMessage)e.Message;
                     // The write command's value is cast to a string-keyed dictionary of tag names
                     // to values; any other shape throws InvalidCastException inside the event
                     // handler.
-                    foreach (KeyValuePair<string, Object> item in (Dictionary<string, Object>)data1.D.Val)
+                    foreach (KeyValuePair<string, Object> item in (Dictionary<string, Object>)writeValueMessage.D.Val)
                     {
                         Console.Write("Tag: {0}, ", item.Key);
                         Console.WriteLine("Value: {0}", item.Value);
@@ -316,18 +316,16 @@ namespace iDirectConverter001
                 case WISEPaaS.SCADA.DotNet.SDK.MessageType.WriteFile:
                     break;
                 case WISEPaaS.SCADA.DotNet.SDK.MessageType.Data:
-                    DataOnCommandMessage data3 = (DataOnCommandMessage)e.Message;
                     EdgeData eData = new EdgeData();
                     // This answers a data-on request with an EdgeData holding no devices, blocking
                     // the handler until the send completes.
                     var result = _edgeAgent.SendData(eData).Result;
                     break;
                 case WISEPaaS.SCADA.DotNet.SDK.MessageType.DataOff:
-                    DataOffCommandMessage data4 = (DataOffCommandMessage)e.Message;
                     break;
                 case WISEPaaS.SCADA.DotNet.SDK.MessageType.ConfigAck:
-                    ConfigAckMessage data6 = (ConfigAckMessage)e.Message;
-                    Console.WriteLine("Upload Config Result: {0}", data6.D.Cfg.ToString());
+                    ConfigAckMessage configAckMessage = (ConfigAckMessage)e.Message;
+                    Console.WriteLine("Upload Config Result: {0}", configAckMessage.D.Cfg.ToString());
                     break;
                 default:
                     break;

@@ -64,8 +64,6 @@ namespace WISEPaaS.SCADA.DotNet.SDK
         private static readonly Dictionary<MessageType, Type> CommandTypes = new Dictionary<MessageType, Type>
         {
             [MessageType.WriteValue] = typeof(WriteValueCommandMessage),
-            [MessageType.Data] = typeof(DataOnCommandMessage),
-            [MessageType.DataOff] = typeof(DataOffCommandMessage),
             [MessageType.ConfigAck] = typeof(ConfigAckMessage)
         };
 

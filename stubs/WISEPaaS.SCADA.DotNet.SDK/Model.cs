@@ -114,8 +114,4 @@ namespace WISEPaaS.SCADA.DotNet.SDK.Model
             public bool Cfg { get; set; }
         }
     }
-
-    public class DataOnCommandMessage { }
-
-    public class DataOffCommandMessage { }
 }
