@@ -415,8 +415,7 @@ namespace iDirectConverter001
 
             // Next's upper bound is exclusive, so status is one of "0".."3"; a reading is sent
             // only when it differs from the previous one.
-            int rn_status = random.Next(0, 4);
-            string status = rn_status.ToString();
+            string status = random.Next(0, 4).ToString();
 
             // When the new status equals the stored one nothing is sent for this device in this
             // pass, so a device can stay silent for several 5-second turns.
@@ -426,13 +425,11 @@ namespace iDirectConverter001
                 Dic_Tag.Add(deviceName+":Status", status);
 
                 // IsAlarm is "0" or "1", matching State0 and State1 of the discrete tag.
-                int rn_isAlarm = random.Next(0, 2);
-                string isAlarm = rn_isAlarm.ToString();
+                string isAlarm = random.Next(0, 2).ToString();
 
                 // This code only goes into the AlmMsg text; the AlmCode array values are drawn
                 // separately when sending.
-                int rn_AlmCode = random.Next(1000, 1010);
-                string AlmCode = rn_AlmCode.ToString();
+                string AlmCode = random.Next(1000, 1010).ToString();
 
               
                 Dic_Tag.Add(deviceName + ":IsAlarm", isAlarm);
