@@ -139,7 +139,7 @@ namespace iDirectConverter001
 
             for (int s = 0; s < _deviceCount;s++)
             {
-                EdgeConfig.DeviceConfig DeviceConfigS = new EdgeConfig.DeviceConfig()
+                EdgeConfig.DeviceConfig deviceConfig = new EdgeConfig.DeviceConfig()
                 {
                     Id = deviceList[s],
                     Name = deviceList[s],
@@ -148,16 +148,16 @@ namespace iDirectConverter001
 
                 };
 
-                DeviceConfigS.TextTagList = new List<EdgeConfig.TextTagConfig>();
-                DeviceConfigS.AnalogTagList = new List<EdgeConfig.AnalogTagConfig>();
-                DeviceConfigS.DiscreteTagList = new List<EdgeConfig.DiscreteTagConfig>();
+                deviceConfig.TextTagList = new List<EdgeConfig.TextTagConfig>();
+                deviceConfig.AnalogTagList = new List<EdgeConfig.AnalogTagConfig>();
+                deviceConfig.DiscreteTagList = new List<EdgeConfig.DiscreteTagConfig>();
 
                 System.Console.WriteLine("device " + deviceList[s] + " setup done");
 
                 
                 
 
-                DeviceConfigS.AnalogTagList.Add(new EdgeConfig.AnalogTagConfig
+                deviceConfig.AnalogTagList.Add(new EdgeConfig.AnalogTagConfig
                 {
                     Name = deviceList[s] + ":Status",
                     Description = "status",
@@ -183,7 +183,7 @@ namespace iDirectConverter001
                 System.Console.WriteLine("Add Status Tag done");
 
 
-                DeviceConfigS.AnalogTagList.Add(new EdgeConfig.AnalogTagConfig
+                deviceConfig.AnalogTagList.Add(new EdgeConfig.AnalogTagConfig
                 {
                     Name = deviceList[s] + ":AlmCode",
                     Description = "alarm code",
@@ -210,7 +210,7 @@ namespace iDirectConverter001
                 System.Console.WriteLine("Add AlmCode Tag done");
 
 
-                DeviceConfigS.TextTagList.Add(new EdgeConfig.TextTagConfig
+                deviceConfig.TextTagList.Add(new EdgeConfig.TextTagConfig
                 {
                     Name = deviceList[s] + ":AlmMsg",
                     Description = "Text",
@@ -226,7 +226,7 @@ namespace iDirectConverter001
                 // Assume IsAlarm is discrete tag
 
                 
-                DeviceConfigS.DiscreteTagList.Add(new EdgeConfig.DiscreteTagConfig
+                deviceConfig.DiscreteTagList.Add(new EdgeConfig.DiscreteTagConfig
                 {
                     Name = deviceList[s] + ":IsAlarm",
                     Description = "is alarm ",
@@ -259,7 +259,7 @@ namespace iDirectConverter001
 
                 System.Console.WriteLine("Add IsAlarm Tag done");
 
-                config.Scada.DeviceList.Add(DeviceConfigS);
+                config.Scada.DeviceList.Add(deviceConfig);
             }
 
             System.Console.WriteLine("Add Device in Device List done");
