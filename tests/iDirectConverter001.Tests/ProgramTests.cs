@@ -54,6 +54,7 @@ namespace iDirectConverter001.Tests
             run.WaitFor("MQTT Send Data Result : True");
 
             // Each device's status is compared with its own last one, so every device's first turn sends.
+            // MC-08's first turn comes 35 s after MC-01's; waiting at MC-04 keeps each wait within its 30 s.
             run.WaitForMessage("data", m => DeviceId(m) == "MC-04");
             run.WaitForMessage("data", m => DeviceId(m) == "MC-08");
             string[] devices = Enumerable.Range(1, 8).Select(n => "MC-0" + n).ToArray();
